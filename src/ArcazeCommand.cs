@@ -578,6 +578,7 @@ namespace SyviRen.Usb {
         }
 
         public void CmdTlc5946WriteLeds8Bit(int AutoStrobe, List<byte> LedData) {
+            CmdTlc5946WriteLeds8BitPhysical(AutoStrobe, LedData);
         }
     
         public void CmdTlc5946Strobe(int StrobePulse) {
@@ -1073,7 +1074,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.Clear();
             usbHid.FeatureReport.WriteUInt8((int)0);
             usbHid.FeatureReport.WriteUInt8(CmdIdValidateConfig);
-            usbHid.FeatureReport.WriteArray(hash, 0, CmdIdSetPort);
+            usbHid.FeatureReport.WriteArray(hash, 0, hash.Length);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
             
@@ -1194,7 +1195,7 @@ namespace SyviRen.Usb {
             // The loop relies on every CmdWriteRam call returning a positive count; a return of 0
             // would repeat forever.
             while ((numBytes-count) > 0) {
-                count += CmdWriteRam(destAddr + count, sourceAddr + count, MaxDataSize, list);
+                count += CmdWriteRam(destAddr + count, sourceAddr + count, numBytes - count, list);
             }
             
             return count;
@@ -1225,7 +1226,11 @@ namespace SyviRen.Usb {
         }
 
         public bool FlashSector(List<byte> list) {
-            return false;
+            CmdClearFlash();
+            CmdClearRam();
+            int count = WriteRam(0, 0, FlashRamSize, list);
+            CmdProgRamToFlash(0);
+            return count == list.Count();
         }
 
         // This function programs flash memory with the specified configuration image,

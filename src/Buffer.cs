@@ -509,6 +509,7 @@ namespace SyviRen.Usb
 					sw.WriteLine(":02000004" + ((addrupper & 0xFFFF).ToString("X4")) + ((-checksum) & 0xFF).ToString("X2"));
 				}
 
+				checksum = bytesPerLine + (addrlower >> 8) + (addrlower & 0xFF);
 				for (b=0;b<bytesPerLine;b++)
 				{
 					int dat = ReadUInt8();

@@ -73,7 +73,7 @@ namespace SyviRen.Usb
 
 		public bool Exchange()
 		{
-			return false;
+			return Set() && Get() == 0;
 		}
 	}
 }

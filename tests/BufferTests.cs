@@ -58,6 +58,13 @@ namespace SyviRen.Usb.Tests
 			string[] lines = File.ReadAllLines(file);
 			Assert.Contains(":020000040001F9", lines);
 			Assert.Equal(":00000001FF", lines.Last());
+			foreach (string line in lines)
+			{
+				int sum = 0;
+				for (int i = 1; i < line.Length; i += 2)
+					sum += System.Convert.ToInt32(line.Substring(i, 2), 16);
+				Assert.Equal(0, sum & 0xFF);
+			}
 
 			Buffer loaded = new Buffer(saved.Size);
 			Assert.Equal(saved.Size, loaded.LoadHexFile(file));
