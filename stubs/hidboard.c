@@ -41,7 +41,7 @@ static struct {
 	int configState;
 	int macrosRunning, timerIrq, configNumber;
 	unsigned char pinOutput[NUM_PINS], pinLevelOut[NUM_PINS], pinLevelIn[NUM_PINS];
-	unsigned char lastReadLevel[NUM_PINS], seenLevel[NUM_PINS];
+	unsigned char lastReadLevel[8], seenLevel[8];
 	int history;
 	unsigned short adc[NUM_ADC];
 	short encoder[NUM_ENCODERS];
@@ -53,15 +53,14 @@ static struct {
 
 static void initialise(void)
 {
-	int i;
-
 	if (b.initialised)
 		return;
 	memset(b.flash, 0xff, sizeof(b.flash));
 	b.configState = NO_CONFIG;
 	/* Inputs are pulled up: a released input reads high. */
-	for (i = 0; i < NUM_PINS; i++)
-		b.pinLevelIn[i] = b.lastReadLevel[i] = b.seenLevel[i] = 1;
+	memset(b.pinLevelIn, 1, NUM_PINS);
+	memset(b.lastReadLevel, 1, 8);
+	memset(b.seenLevel, 1, 8);
 	b.initialised = 1;
 }
 
@@ -70,13 +69,13 @@ static int level(int pin)
 	return b.pinOutput[pin] ? b.pinLevelOut[pin] : b.pinLevelIn[pin];
 }
 
-/* Marks every input among the first 8 whose level changed since it was last looked at. */
+/* Marks each of inputs 0..7 whose level changed since it was last looked at. */
 static void noteLevels(void)
 {
 	int i;
 
-	for (i = 0; i < NUM_PINS; i++) {
-		if (level(i) != b.seenLevel[i] && i < 8)
+	for (i = 0; i < 8; i++) {
+		if (level(i) != b.seenLevel[i])
 			b.history |= 1 << i;
 		b.seenLevel[i] = level(i);
 	}
@@ -142,11 +141,11 @@ static int execute(const unsigned char *req, unsigned char *data)
 		memset(b.ram, 0, RAM_SIZE);
 		return 0;
 	case 8: /* ReadPorts: changed mask of inputs 0..7 since the last read, then 40 levels */
-		for (i = 0; i < 8; i++)
+		for (i = 0; i < 8; i++) {
 			if (level(i) != b.lastReadLevel[i])
 				data[0] |= 1 << i;
-		for (i = 0; i < NUM_PINS; i++)
 			b.lastReadLevel[i] = (unsigned char)level(i);
+		}
 		putLevels(data + 1);
 		return 0;
 	case 12: /* ValidateConfig: 16-byte hash */
@@ -181,7 +180,7 @@ static int execute(const unsigned char *req, unsigned char *data)
 		fputc('\n', stderr);
 		return 0;
 	case 26: /* PrintADC */
-		fprintf(stderr, "board: b.adc");
+		fprintf(stderr, "board: adc");
 		for (i = 0; i < NUM_ADC; i++)
 			fprintf(stderr, " %d", b.adc[i]);
 		fputc('\n', stderr);
@@ -245,13 +244,11 @@ static int execute(const unsigned char *req, unsigned char *data)
 		memcpy(&b.max7219[req[2]][1], req + 3, 8);
 		return 0;
 	case 37: /* Tlc5926Init: modules, intensity, clear outputs */
-	case 40: /* Tlc5946Init: modules, intensity, clear outputs */
 		if (req[4]) {
-			memset(req[1] == 37 ? b.tlc5926Shift : b.tlc5946Shift, 0, req[1] == 37 ? TLC5926_BYTES : TLC5946_BYTES);
-			memset(req[1] == 37 ? b.tlc5926Latch : b.tlc5946Latch, 0, req[1] == 37 ? TLC5926_BYTES : TLC5946_BYTES);
+			memset(b.tlc5926Shift, 0, TLC5926_BYTES);
+			memset(b.tlc5926Latch, 0, TLC5926_BYTES);
 		}
-		if (req[1] == 37)
-			b.tlc5926Enabled = 1;
+		b.tlc5926Enabled = 1;
 		return 0;
 	case 38: /* Tlc5926WriteLeds: modules, auto strobe, 6 bytes a module */
 		if (req[2] > 10)
@@ -264,6 +261,12 @@ static int execute(const unsigned char *req, unsigned char *data)
 		if (req[2])
 			memcpy(b.tlc5926Latch, b.tlc5926Shift, TLC5926_BYTES);
 		b.tlc5926Enabled = req[3] != 0;
+		return 0;
+	case 40: /* Tlc5946Init: modules, intensity, clear outputs */
+		if (req[4]) {
+			memset(b.tlc5946Shift, 0, TLC5946_BYTES);
+			memset(b.tlc5946Latch, 0, TLC5946_BYTES);
+		}
 		return 0;
 	case 42: /* Tlc5946WriteLeds8Bit: auto strobe, 48 bytes */
 		memcpy(b.tlc5946Shift, req + 3, TLC5946_BYTES);
