@@ -202,14 +202,13 @@ namespace SyviRen.Usb {
             public int           bitsPerPort;
         };
 
-        static CurrentExtModuleConfig CurrExtModuleConfig;
+        CurrentExtModuleConfig CurrExtModuleConfig;
 
         /// <summary>
-        /// These are static, so the previous positions are shared by every ArcazeCommand instance,
-        /// not kept per device.
+        /// The previous encoder positions are kept per ArcazeCommand instance, that is per device.
         /// </summary>
-        static short[] LastEncoderValues = new short[NumQuadratureEncoderInputs];
-        static bool ReadQuadratureEncodersFirstCall = true;
+        short[] LastEncoderValues = new short[NumQuadratureEncoderInputs];
+        bool ReadQuadratureEncodersFirstCall = true;
         
         uint[] lastOutputData;
         uint[] nextOutputData;
@@ -453,6 +452,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.WriteUInt8((int)0);
             usbHid.FeatureReport.WriteUInt8(CmdIdMax7219ReadReg);
             usbHid.FeatureReport.WriteUInt8(devAddress);
+            usbHid.FeatureReport.WriteUInt8(regAddress);
             usbHid.FeatureReport.WriteUInt8(numBytes);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1076,10 +1076,10 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.WriteUInt8(CmdIdValidateConfig);
             usbHid.FeatureReport.WriteArray(hash, 0, hash.Length);
             usbHid.FeatureReport.Set();
-            usbHid.FeatureReport.Get();
+            int status = usbHid.FeatureReport.Get();
             
-            // A status byte of 0 at offset 2 counts as success.
-            return usbHid.FeatureReport.ReadUInt8(2) == 0;
+            // A reply status of 0 counts as success; -1, no reply, does not.
+            return status == 0;
             
         }
 
@@ -1216,13 +1216,16 @@ namespace SyviRen.Usb {
         public List<Byte> ReadRam(int sourceAddr, int count) {
             int NumBytes = count;
             List<Byte> list = new List<Byte>(count);
-            // Each chunk adds whatever the device returns, so a reply that reports zero bytes
-            // would loop forever. The last chunk can overshoot, which is why the result is trimmed
-            // to count.
+            // Each chunk adds whatever the device returns; a chunk of zero bytes ends the read
+            // early. The last chunk can overshoot, which is why the result is trimmed to count.
             while (list.Count < NumBytes) {
-                list.AddRange(CmdReadRam(sourceAddr + list.Count));
+                List<Byte> chunk = CmdReadRam(sourceAddr + list.Count);
+                if (chunk.Count == 0) {
+                    break;
+                }
+                list.AddRange(chunk);
             }
-            return list.GetRange(0, count);
+            return list.GetRange(0, Math.Min(count, list.Count));
         }
 
         public bool FlashSector(List<byte> list) {

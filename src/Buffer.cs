@@ -540,13 +540,19 @@ namespace SyviRen.Usb
 			
 			fs = FI.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			sr = new StreamReader(fs);
+			hexBaseAddress = 0;
 					
 			// The return value is the total of the data bytes parsed, including any dropped past
 			// the buffer end.
-			while(!sr.EndOfStream)
-				bytesWritten += WriteHexLine(sr.ReadLine());	
-
-			sr.Close();	
+			try
+			{
+				while(!sr.EndOfStream)
+					bytesWritten += WriteHexLine(sr.ReadLine());	
+			}
+			finally
+			{
+				sr.Close();	
+			}
 			return bytesWritten;
 		}
 
@@ -555,8 +561,8 @@ namespace SyviRen.Usb
 		/// </summary>
 		public int WriteHexLine(string strLine)
 		{
-			// hexBaseAddress persists across lines and across loads. It changes only when a type
-			// 04 record is read.
+			// hexBaseAddress persists across lines; LoadHexFile resets it. It changes only when a
+			// type 04 record is read.
 			string strNoBytes = new string(' ', 2);
 			string strAddr = new string(' ', 4);
 			string strData;

@@ -14,6 +14,9 @@ namespace SyviRen.Usb
 
 		private int command;
 
+		// Milliseconds that Get waits for the reply that echoes the command.
+		private const int ReplyTimeout = 5000;
+
 		// reference to usbHid instance to access Info 
 		private UsbHid usbHid;
 
@@ -50,19 +53,21 @@ namespace SyviRen.Usb
 				data[1] = (byte)0;
 				data[2] = (byte)0;
 
-				// Polls with no timeout until the command is echoed. Returns 0 if the device
-				// disconnects first.
+				// Polls until the command is echoed. Returns 0 if the device disconnects first, and
+				// -1 if a read fails or no echo comes within ReplyTimeout.
+				int start = Environment.TickCount;
 				do {
 					if(!usbHid.Info.Connected)
 						return replyStatus;
 
-                    HidApi.HidD_GetFeature(hidHandle, ref data[0], Size);
+                    if(!HidApi.HidD_GetFeature(hidHandle, ref data[0], Size) || Environment.TickCount - start > ReplyTimeout)
+						return -1;
                 } while( data[1] != command );
 
 				replyStatus = data[2];
 
-                // A nonzero status must be a key in errMessages, otherwise the lookup throws.
-                if(errMessages != null && replyStatus != 0 && errMessages != null)
+                // Only a nonzero status that is a key in errMessages is shown.
+                if(errMessages != null && replyStatus != 0 && errMessages.ContainsKey(replyStatus))
 				{
 					MessageBox.Show("Command: " + data[1].ToString() + "\nError: "  + errMessages[replyStatus],"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}

@@ -49,6 +49,7 @@ static struct {
 	unsigned char tlc5926Shift[TLC5926_BYTES], tlc5926Latch[TLC5926_BYTES];
 	int tlc5926Enabled;
 	unsigned char tlc5946Shift[TLC5946_BYTES], tlc5946Latch[TLC5946_BYTES];
+	int silent; /* 1: feature reads fail; 2: they never echo the command */
 } b;
 
 static void initialise(void)
@@ -233,10 +234,10 @@ static int execute(const unsigned char *req, unsigned char *data)
 			return 2;
 		b.max7219[req[2]][req[3] & 0x0f] = req[4];
 		return 0;
-	case 35: /* Max7219ReadReg: display, count; registers from 0 */
-		if (req[2] >= NUM_DISPLAYS || req[3] > 16)
+	case 35: /* Max7219ReadReg: display, register, count */
+		if (req[2] >= NUM_DISPLAYS || req[3] + req[4] > 16)
 			return 2;
-		memcpy(data, b.max7219[req[2]], req[3]);
+		memcpy(data, &b.max7219[req[2]][req[3]], req[4]);
 		return 0;
 	case 36: /* Max7219WriteDigits: display, 8 digits, digits mask */
 		if (req[2] >= NUM_DISPLAYS)
@@ -349,9 +350,11 @@ unsigned char HidD_SetFeature(int handle, unsigned char *buffer, int length)
 
 unsigned char HidD_GetFeature(int handle, unsigned char *buffer, int length)
 {
-	if (handle != STUB_HANDLE || !opened)
+	if (handle != STUB_HANDLE || !opened || b.silent == 1)
 		return 0;
 	memcpy(buffer, reply, length < REPORT_SIZE ? length : REPORT_SIZE);
+	if (b.silent == 2)
+		buffer[1] = 0;
 	return 1;
 }
 
@@ -366,6 +369,11 @@ void stub_set_input(int pin, int high)
 {
 	b.pinLevelIn[pin] = high != 0;
 	noteLevels();
+}
+
+void stub_set_silent(int mode)
+{
+	b.silent = mode;
 }
 
 void stub_set_adc(int channel, int value)

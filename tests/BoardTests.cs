@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Xunit;
 using static SyviRen.Usb.ArcazeCommand;
 
@@ -16,6 +17,7 @@ namespace SyviRen.Usb.Tests
 		private const string StubLibrary = "libhidboard.so";
 		[DllImport(StubLibrary)] private static extern void stub_reset();
 		[DllImport(StubLibrary)] private static extern void stub_set_input(int pin, int high);
+		[DllImport(StubLibrary)] private static extern void stub_set_silent(int mode);
 		[DllImport(StubLibrary)] private static extern void stub_set_adc(int channel, int value);
 		[DllImport(StubLibrary)] private static extern void stub_set_encoder(int index, int count);
 		[DllImport(StubLibrary)] private static extern int stub_port_output(int port);
@@ -42,6 +44,14 @@ namespace SyviRen.Usb.Tests
 		private static List<byte> Pattern(int count)
 		{
 			return Enumerable.Range(0, count).Select(i => (byte)(i * 7 + 1)).ToList();
+		}
+
+		// A call that would wait for ever fails the test instead.
+		private static T Within<T>(Func<T> call)
+		{
+			Task<T> task = Task.Run(call);
+			Assert.True(task.Wait(10000), "no return within 10 s");
+			return task.Result;
 		}
 
 		[Fact]
@@ -76,6 +86,20 @@ namespace SyviRen.Usb.Tests
 			report.WriteUInt8(17);
 			Assert.True(report.Exchange());
 			Assert.Equal((int)ConfigState.NoConfig, report.ReadUInt8(3));
+
+			// A status that the errMessages table lacks still comes back from Get.
+			UsbHid withTable = new UsbHid(new Dictionary<int, string> { { 2, "Bad parameter" } });
+			Assert.True(withTable.Open("stub-board"));
+			withTable.FeatureReport.WriteUInt8(1, 99);
+			Assert.True(withTable.FeatureReport.Set());
+			Assert.Equal(1, withTable.FeatureReport.Get());
+
+			// A board that never echoes the command: Get gives up.
+			report.Clear();
+			report.WriteUInt8(0);
+			report.WriteUInt8(17);
+			stub_set_silent(2);
+			Assert.False(Within(() => report.Exchange()));
 		}
 
 		[Fact]
@@ -97,6 +121,10 @@ namespace SyviRen.Usb.Tests
 
 			board.CmdClearRam();
 			Assert.All(board.CmdReadRam(0), b => Assert.Equal(0, b));
+
+			// Feature reads that fail end the read with what came back.
+			stub_set_silent(1);
+			Assert.Empty(Within(() => board.ReadRam(0, 100)));
 		}
 
 		[Fact]
@@ -139,6 +167,9 @@ namespace SyviRen.Usb.Tests
 			Assert.False(board.FlashSector(image));
 			board.CmdClearFlash();
 			Assert.Equal(ConfigState.NoConfig, board.CmdReadStatus());
+
+			stub_set_silent(1);
+			Assert.False(Within(() => board.CmdValidateConfig(new byte[16])));
 		}
 
 		[Fact]
@@ -212,6 +243,11 @@ namespace SyviRen.Usb.Tests
 			Assert.Equal(7, values[3]);
 			Assert.Equal(1, values[19]);
 			Assert.Equal(0, values[0]);
+
+			// A second command object starts from its own first read.
+			stub_set_encoder(3, 9);
+			new ArcazeCommand(usbHid).CmdReadQuadratureEncodersRelative(ref values);
+			Assert.Equal(0, values[3]);
 		}
 
 		[Fact]
@@ -248,6 +284,8 @@ namespace SyviRen.Usb.Tests
 
 			board.CmdInitExtensionPort(ExtModuleType.DisplayDriver, 2, 8, 0xA7);
 			Assert.Equal(0x0A, stub_max7219_reg(1, 10));
+			// A second command object, as for another device, leaves this one's modules alone.
+			new ArcazeCommand(usbHid);
 			Assert.True(board.WriteOutputPorts(2, 0, 0, new List<uint> { 0x1234, 0x05 }, OutputOperators.PlainWrite, true));
 			Assert.Equal(new[] { 0x34, 0x05 }, new[] { stub_max7219_reg(1, 1), stub_max7219_reg(1, 2) });
 
@@ -273,10 +311,10 @@ namespace SyviRen.Usb.Tests
 		{
 			board.CmdMax7219DisplayInit(3, 0xFF, 5, 7);
 			board.CmdMax7219WriteReg(3, 0x0F, 1);
-			board.CmdMax7219ReadReg(3, 0, 16);
-			List<byte> registers = usbHid.FeatureReport.ReadList(3, 16);
-			Assert.Equal(new byte[] { 0xFF, 5, 7 }, registers.Skip(9).Take(3));
-			Assert.Equal(1, registers[15]);
+			board.CmdMax7219ReadReg(3, 9, 7);
+			List<byte> registers = usbHid.FeatureReport.ReadList(3, 7);
+			Assert.Equal(new byte[] { 0xFF, 5, 7 }, registers.Take(3));
+			Assert.Equal(1, registers[6]);
 
 			board.CmdMax7219WriteDigits(3, new List<byte> { 1, 2, 3 }, 0xFF);
 			Assert.Equal(new[] { 1, 2, 3, 0 }, Enumerable.Range(1, 4).Select(r => stub_max7219_reg(3, r)));
