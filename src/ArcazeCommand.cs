@@ -1230,7 +1230,6 @@ namespace SyviRen.Usb {
 
         public bool FlashSector(List<byte> list) {
             CmdClearFlash();
-            CmdClearRam();
             int count = WriteRam(0, 0, FlashRamSize, list);
             CmdProgRamToFlash(0);
             return count == list.Count();
