@@ -217,8 +217,8 @@ namespace SyviRen.Usb {
             // Each single output port is represented as uint entry in an array.
             // Example: I1,C1,2,5,Output : 2 modules, first module, connector 2, port 5 is an output
             // A port can have more than one bit, i.e. there is one uint for each port.
-            lastOutputData = new uint[(int)NumDigitalPorts];
-            nextOutputData = new uint[(int)NumDigitalPorts];
+            lastOutputData = new uint[NumDigitalPorts];
+            nextOutputData = new uint[NumDigitalPorts];
             CurrExtModuleConfig.moduleType = ExtModuleType.InternalIo;
             CurrExtModuleConfig.numModules = 0;
             CurrExtModuleConfig.bitsPerPort = 1;
@@ -262,12 +262,12 @@ namespace SyviRen.Usb {
         // Reads all digital inputs into the given array and returns the changed-input mask.
         public int CmdReadPort(ref int[] inputs, Logic logic) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdReadPorts);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
             int changedMask = usbHid.FeatureReport.ReadUInt8(3);
-            for (int i = 0; i < (int)NumDigitalInputs; i++) {
+            for (int i = 0; i < NumDigitalInputs; i++) {
                 if (logic == Logic.Inverted) {
                     // Inverted maps a non-zero raw byte to 1, while NotInverted maps it to 0. The
                     // inputs array must hold at least 40 entries.
@@ -282,7 +282,7 @@ namespace SyviRen.Usb {
         // Returns the changed-input mask only.
         public int CmdReadChangedInput() {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdReadPorts);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -328,7 +328,7 @@ namespace SyviRen.Usb {
 
         public int[] CmdReadADC()
         {
-            int[] values = new int[(int) NumAnalogInputs];
+            int[] values = new int[NumAnalogInputs];
 
             usbHid.FeatureReport.Clear();
             usbHid.FeatureReport.WriteUInt8(0);
@@ -336,7 +336,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
             usbHid.FeatureReport.ReadPos = 3;
-            for (int i = 0; i < (int)NumAnalogInputs; i++) {
+            for (int i = 0; i < NumAnalogInputs; i++) {
                 values[i] = usbHid.FeatureReport.ReadUInt16();
             }
             return values;
@@ -367,7 +367,7 @@ namespace SyviRen.Usb {
         public void CmdSetPin(int port, int pin, int value) {
             int numPin = port * (NumDigitalPorts / 2) + pin;
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdSetPin);
             usbHid.FeatureReport.WriteUInt8(numPin);
             usbHid.FeatureReport.WriteUInt8(value);
@@ -377,7 +377,7 @@ namespace SyviRen.Usb {
 
         public void CmdSetPortDirection(int port, int value) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdSetPortDirection);
             usbHid.FeatureReport.WriteUInt8(port);
             usbHid.FeatureReport.WriteUInt32(value);
@@ -407,7 +407,7 @@ namespace SyviRen.Usb {
             int inputData = 0;
 
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdReadPorts);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -426,7 +426,7 @@ namespace SyviRen.Usb {
 
         public void CmdMax7219DisplayInit(int devAddress, int decodeMode, int brightness, int scanLimit) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdMax7219DisplayInit);
             usbHid.FeatureReport.WriteUInt8(devAddress);
             usbHid.FeatureReport.WriteUInt8(decodeMode);
@@ -438,7 +438,7 @@ namespace SyviRen.Usb {
 
         public void CmdMax7219WriteReg(int devAddress, int regAddress, int value) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdMax7219WriteReg);
             usbHid.FeatureReport.WriteUInt8(devAddress);
             usbHid.FeatureReport.WriteUInt8(regAddress);
@@ -449,7 +449,7 @@ namespace SyviRen.Usb {
 
         public void CmdMax7219ReadReg(int devAddress, int regAddress, int numBytes) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdMax7219ReadReg);
             usbHid.FeatureReport.WriteUInt8(devAddress);
             usbHid.FeatureReport.WriteUInt8(regAddress);
@@ -469,7 +469,7 @@ namespace SyviRen.Usb {
             }
 
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdMax7219WriteDigits);
             usbHid.FeatureReport.WriteUInt8(DevAddress);
             usbHid.FeatureReport.WriteList(Digits, 8);
@@ -490,7 +490,7 @@ namespace SyviRen.Usb {
 
         public void CmdTlc5926Init(int NumModules, int Intensity, int ClearOutputs) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5926Init);
             usbHid.FeatureReport.WriteUInt8(NumModules);
             usbHid.FeatureReport.WriteUInt8(Intensity);
@@ -501,7 +501,7 @@ namespace SyviRen.Usb {
 
         public void CmdTlc5926WriteLedsPhysical(int NumModules, int AutoStrobe, List<byte> LedData) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5926WriteLeds);
             usbHid.FeatureReport.WriteUInt8(NumModules);
             usbHid.FeatureReport.WriteUInt8(AutoStrobe);
@@ -518,11 +518,11 @@ namespace SyviRen.Usb {
             // the 60 sent by CmdTlc5926WriteLedsPhysical.
             List<byte> tlc5926Data = new List<byte>(ExtModuleParamSets[2].maxNumModules * portsPerModule / 8);
             for (int i = 0; i < tlc5926Data.Capacity; i++) {
-                tlc5926Data.Add((byte)0);
+                tlc5926Data.Add(0);
             }
 			
 
-            if (NumModules > (int)ExtModuleParamSets[2].maxNumModules) {
+            if (NumModules > ExtModuleParamSets[2].maxNumModules) {
                 return false;
             }
         
@@ -544,7 +544,7 @@ namespace SyviRen.Usb {
 
         public void CmdTlc5926StrobeEnable(int StrobePulse, int Enable) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5926StrobeEnable);
             usbHid.FeatureReport.WriteUInt8(StrobePulse);
             usbHid.FeatureReport.WriteUInt8(Enable);
@@ -554,7 +554,7 @@ namespace SyviRen.Usb {
 
         public void CmdTlc5946Init(int NumModules, int Intensity, int ClearOutputs) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5946Init);
             usbHid.FeatureReport.WriteUInt8(NumModules);
             usbHid.FeatureReport.WriteUInt8(Intensity);
@@ -569,7 +569,7 @@ namespace SyviRen.Usb {
         /// </summary>
         public void CmdTlc5946WriteLeds8BitPhysical(int AutoStrobe, List<byte> LedData) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5946WriteLeds8Bit);
             usbHid.FeatureReport.WriteUInt8(AutoStrobe);
 			usbHid.FeatureReport.WriteList(LedData, 16 * 3);
@@ -583,7 +583,7 @@ namespace SyviRen.Usb {
     
         public void CmdTlc5946Strobe(int StrobePulse) {
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdTlc5946Strobe);
             usbHid.FeatureReport.WriteUInt8(StrobePulse);
             usbHid.FeatureReport.Set();
@@ -688,7 +688,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.Get();
             usbHid.FeatureReport.ReadPos = 3;
             int inputData = usbHid.FeatureReport.ReadUInt8();
-            for (int i = 0; i < (int)NumDigitalInputs; i++) {
+            for (int i = 0; i < NumDigitalInputs; i++) {
                 InputData[i] = (byte)usbHid.FeatureReport.ReadUInt8();
             }
             return inputData;
@@ -854,7 +854,7 @@ namespace SyviRen.Usb {
             bool Modified;
             int portCacheAddr = 0;
 
-            for (int connectorNum=0; connectorNum < (int)ExtModuleParamSets[(int)ExtModuleType.InternalIo].connectorsPerModule; connectorNum++) {
+            for (int connectorNum=0; connectorNum < ExtModuleParamSets[(int)ExtModuleType.InternalIo].connectorsPerModule; connectorNum++) {
                 InVal = 0;
                 BitMask = 1;
                 Modified = false;
@@ -883,7 +883,7 @@ namespace SyviRen.Usb {
             // 40 + n * portsPerModule.
             for (int moduleNum = 0; moduleNum < CurrExtModuleConfig.numModules; moduleNum++) {
                 Modified = false;
-                for (int portNum=0; portNum < (int)ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule; portNum++) {
+                for (int portNum=0; portNum < ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule; portNum++) {
                     if (lastOutputData[portNum + portCacheAddr] != nextOutputData[portNum + portCacheAddr]) {
                         Modified = true;
                         break;
@@ -903,7 +903,7 @@ namespace SyviRen.Usb {
                             break;
 
                         case ExtModuleType.DisplayDriver:
-                            CmdMax7219WriteDigits(moduleNum, data, (int)ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule);
+                            CmdMax7219WriteDigits(moduleNum, data, ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule);
                             break;
 
                         case ExtModuleType.LedDriver2:
@@ -911,14 +911,14 @@ namespace SyviRen.Usb {
                             // LedDriver2 sends every external port of every module in a single
                             // call, starting at cache index 40, then returns so the remaining
                             // modules are not visited again.
-                            for (int i=(int)NumDigitalInputs; i<nextOutputData.Length; i++) {
+                            for (int i=NumDigitalInputs; i<nextOutputData.Length; i++) {
                                 data.Add(nextOutputData[i]);
                             }
                             CmdTlc5926WriteLeds(CurrExtModuleConfig.numModules, 1, data);
                             return true;
                     }
                 } 
-                portCacheAddr += (int)ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule;
+                portCacheAddr += ExtModuleParamSets[(int)CurrExtModuleConfig.moduleType].portsPerModule;
             }
             return true;
         }
@@ -987,7 +987,7 @@ namespace SyviRen.Usb {
             
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdCopyFlashToRam);
             usbHid.FeatureReport.WriteUInt8(sector);
             usbHid.FeatureReport.Set();
@@ -1009,7 +1009,7 @@ namespace SyviRen.Usb {
             
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdProgRamToFlash);
             usbHid.FeatureReport.WriteUInt8(sector);
             usbHid.FeatureReport.Set();
@@ -1029,7 +1029,7 @@ namespace SyviRen.Usb {
         public void CmdClearFlash() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdClearFlash);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1046,7 +1046,7 @@ namespace SyviRen.Usb {
         public void CmdClearRam() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdClearRam);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1072,7 +1072,7 @@ namespace SyviRen.Usb {
         public bool CmdValidateConfig(byte[] hash) {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdValidateConfig);
             usbHid.FeatureReport.WriteArray(hash, 0, hash.Length);
             usbHid.FeatureReport.Set();
@@ -1095,7 +1095,7 @@ namespace SyviRen.Usb {
         public void CmdInvalidateConfig() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdInvalidateConfig);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1114,7 +1114,7 @@ namespace SyviRen.Usb {
         public void CmdStartMacros() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdStartMacros);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1132,7 +1132,7 @@ namespace SyviRen.Usb {
         public void CmdStopMacros() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdStopMacros);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
@@ -1149,7 +1149,7 @@ namespace SyviRen.Usb {
         public ConfigState CmdReadStatus() {
             
             usbHid.FeatureReport.Clear();
-            usbHid.FeatureReport.WriteUInt8((int)0);
+            usbHid.FeatureReport.WriteUInt8(0);
             usbHid.FeatureReport.WriteUInt8(CmdIdReadStatus);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();

@@ -202,7 +202,7 @@ namespace SyviRen.Usb
 			// on this.
 			if(readPos<data.Length)
 			{
-				return (int)(data[readPos++]);
+				return data[readPos++];
 			}
 			else
 				return 0;
@@ -328,10 +328,10 @@ namespace SyviRen.Usb
 			// dropped at the end.
 			for(i=0;i<str.Length;i++)
 			{
-				WriteUInt8((int)str[i]);
+				WriteUInt8(str[i]);
 
 				if(unicode)
-					WriteUInt8((int)0);
+					WriteUInt8(0);
 			}
 
 			return(str.Length * step);
@@ -594,7 +594,7 @@ namespace SyviRen.Usb
 					for(int i=0 ; i<noBytes; i++)
 						WriteUInt8( byte.Parse(strData.Substring( i*2, 2), System.Globalization.NumberStyles.HexNumber) );
 
-					return (int)noBytes;
+					return noBytes;
 				}
 				else if(RecordType == hexRecordType.ExtLin)
 				{

@@ -50,8 +50,8 @@ namespace SyviRen.Usb
 			{
 				// After Set, data[1] still holds the command. Zeroing it keeps an unfilled read
 				// from matching at once.
-				data[1] = (byte)0;
-				data[2] = (byte)0;
+				data[1] = 0;
+				data[2] = 0;
 
 				// Polls until the command is echoed. Returns 0 if the device disconnects first, and
 				// -1 if a read fails or no echo comes within ReplyTimeout.
