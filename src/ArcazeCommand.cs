@@ -252,11 +252,9 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.WriteUInt16(addr);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
-            List<Byte> list;
             // Byte 5 of the reply gives how many data bytes follow it.
             int numBytes = usbHid.FeatureReport.ReadUInt8(5);
-            list = usbHid.FeatureReport.ReadList(numBytes);
-            return list;
+            return usbHid.FeatureReport.ReadList(numBytes);
         }
 
         // Reads all digital inputs into the given array and returns the changed-input mask.
@@ -286,8 +284,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.WriteUInt8(CmdIdReadPorts);
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
-            int changedMask = usbHid.FeatureReport.ReadUInt8(3);
-            return changedMask;
+            return usbHid.FeatureReport.ReadUInt8(3);
         }
 
         public void CmdPrintMacros() {
@@ -1076,10 +1073,9 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.WriteUInt8(CmdIdValidateConfig);
             usbHid.FeatureReport.WriteArray(hash, 0, hash.Length);
             usbHid.FeatureReport.Set();
-            int status = usbHid.FeatureReport.Get();
             
             // A reply status of 0 counts as success; -1, no reply, does not.
-            return status == 0;
+            return usbHid.FeatureReport.Get() == 0;
             
         }
 
@@ -1155,8 +1151,7 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.Get();
             // The status byte at offset 3 is cast directly, so values other than 0xff, 0xfe and
             // 0xfc fall outside the named ConfigState values.
-            ConfigState retVal = (ConfigState)(usbHid.FeatureReport.ReadUInt8(3));
-            return retVal;
+            return (ConfigState)usbHid.FeatureReport.ReadUInt8(3);
             
         }
 
@@ -1214,11 +1209,10 @@ namespace SyviRen.Usb {
         // Return value:
         //   list containing the data that has been read
         public List<Byte> ReadRam(int sourceAddr, int count) {
-            int NumBytes = count;
             List<Byte> list = new List<Byte>(count);
             // Each chunk adds whatever the device returns; a chunk of zero bytes ends the read
             // early. The last chunk can overshoot, which is why the result is trimmed to count.
-            while (list.Count < NumBytes) {
+            while (list.Count < count) {
                 List<Byte> chunk = CmdReadRam(sourceAddr + list.Count);
                 if (chunk.Count == 0) {
                     break;
@@ -1277,7 +1271,7 @@ namespace SyviRen.Usb {
         // Return value:
         //   Calculated dimension value of the Arcaze ConfigurationBanks
         public int GetConfigSize() {
-            List<byte> planeLengths = new List<byte>(ConfigOffset);
+            List<byte> planeLengths;
                                     
             CmdCopyFlashToRam(0);
             planeLengths = CmdReadRam(ConfigOffset);
@@ -1287,8 +1281,7 @@ namespace SyviRen.Usb {
             // The size is stored little-endian in the first two bytes read at ConfigOffset; for
             // example bytes 0x34, 0x12 give 0x1234 = 4660. At least four bytes must come back or 0
             // is returned.
-            int configSize = planeLengths[0] + (planeLengths[1] << 8);
-            return configSize;
+            return planeLengths[0] + (planeLengths[1] << 8);
         }
 
         // This function restores the Arcaze configuration from flash for saving to

@@ -563,10 +563,10 @@ namespace SyviRen.Usb
 		{
 			// hexBaseAddress persists across lines; LoadHexFile resets it. It changes only when a
 			// type 04 record is read.
-			string strNoBytes = new string(' ', 2);
-			string strAddr = new string(' ', 4);
+			string strNoBytes;
+			string strAddr;
 			string strData;
-			string strCheckSum = new string(' ', 2);
+			string strCheckSum;
 			int noBytes;
 			hexRecordType RecordType;
 
@@ -580,7 +580,6 @@ namespace SyviRen.Usb
 
 				strNoBytes = strLine.Substring(1, 2);
 				noBytes = Int16.Parse(strNoBytes, System.Globalization.NumberStyles.HexNumber);
-				strData = new string(' ', noBytes);
 
 				strAddr = strLine.Substring(3, 4);
 				// A line shorter than 9 + 2*count characters makes Substring throw.
