@@ -508,8 +508,8 @@ namespace SyviRen.Usb {
         }
 
         public bool CmdTlc5926WriteLeds(int NumModules, int AutoStrobe, List<UInt32> LedData) {
-            ExtModuleParamSet moduleType = ExtModuleParamSets[2];
-            int portsPerModule = moduleType.portsPerModule;
+            ExtModuleParamSet moduleParamSet = ExtModuleParamSets[2];
+            int portsPerModule = moduleParamSet.portsPerModule;
 
             // The buffer covers the maximum of 10 modules * 48 ports / 8 = 60 bytes, which matches
             // the 60 sent by CmdTlc5926WriteLedsPhysical.
@@ -684,11 +684,11 @@ namespace SyviRen.Usb {
             usbHid.FeatureReport.Set();
             usbHid.FeatureReport.Get();
             usbHid.FeatureReport.ReadPos = 3;
-            int inputData = usbHid.FeatureReport.ReadUInt8();
+            int history = usbHid.FeatureReport.ReadUInt8();
             for (int i = 0; i < NumDigitalInputs; i++) {
                 InputData[i] = (byte)usbHid.FeatureReport.ReadUInt8();
             }
-            return inputData;
+            return history;
         }
 
 
@@ -925,22 +925,21 @@ namespace SyviRen.Usb {
         
         #region high-level commands
         // This command can be used to write data to the Arcaze's RAM buffer. Note that
-        // a maximum of FirmwareUpgradeScsi.MaxDataSize-1 bytes can be written in a single USB transfer. To write
+        // a maximum of MaxDataSize bytes can be written in a single USB transfer. To write
         // more than that number of bytes, the time transfer can be broken up into multiple
         // write operations. Minimal error checking is done by this routine, so make
-        // sure that the destOffset and numBytes parameters are set properly!  This
+        // sure that the destAddr and maxBytes parameters are set properly!  This
         // function has built-in sanity checks which should make it about as safe
         // as this sort of thing gets.
         //
         // Input parameters (out):
-        //   dataBuff - buffer containing the byte to write to RAM
+        //   list - list containing the bytes to write to RAM
         //
         // Input parameters (in):
-        //   numBytes - number of bytes in the buffer
+        //   maxBytes - maximum number of bytes to write
         //
         // Return value:
-        //   Succeed    - Transfer succeeded
-        //   ListTooLong - List too long
+        //   number of bytes written
         public int CmdWriteRam(int destAddr, int sourceAddr, int maxBytes, List<Byte> list) {
             // The chunk is clamped three times: to MaxDataSize (50), to the end of the 4096-byte
             // RAM buffer, and to the bytes left in the list. For example destAddr 4080 gives at
@@ -972,7 +971,7 @@ namespace SyviRen.Usb {
 
         // This utility function reads an entire flash memory sector into
         // the Arcaze's RAM buffer. Note that the data must be read out
-        // of the RAM buffer using the scsi_readRam() function.
+        // of the RAM buffer using the CmdReadRam() function.
         //
         // Input parameters (out):
         //   sector - the sector number to read
@@ -1053,7 +1052,7 @@ namespace SyviRen.Usb {
         // This utility function is used to mark the Arcaze configuration as valid
         // following a successful firmware update. It can also be used to validate
         // a configuration that has already been loaded without the
-        // scsi_copyFlashToRam() function, as that function also sets the valid
+        // CmdCopyFlashToRam() function, as that function also sets the valid
         // configuration tag in RAM.  Arcaze configurations flashed via this
         // method would have to update the RAM manually.
         //
@@ -1249,7 +1248,7 @@ namespace SyviRen.Usb {
             CmdClearFlash();
             do {
                 // Erase RAM buffer, write a chunk of data to the buffer,
-                // cmd_progRamToFlash will program the chunk to the target sector
+                // CmdProgRamToFlash will program the chunk to the target sector
                 CmdClearRam();
                 // The source offset advances by one full FlashRamSize per sector, e.g. sector 2
                 // copies list bytes from 8192 onward into RAM address 0. The loop runs at least
@@ -1311,7 +1310,7 @@ namespace SyviRen.Usb {
             int readSize = configSize + ConfigOffset;
             do {
                 // make sure our read size doesn't exceed the RAM buffer size
-                // cmd_copyFlashToRam can always read a whole RAM buffer size
+                // CmdCopyFlashToRam can always read a whole RAM buffer size
                 // so numBytes may be greater than readSize
                 numBytes = readSize;
                 if (numBytes > FlashRamSize) {

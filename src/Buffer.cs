@@ -566,7 +566,7 @@ namespace SyviRen.Usb
 			string strNoBytes;
 			string strAddr;
 			string strData;
-			string strCheckSum;
+			string strRecordType;
 			int noBytes;
 			hexRecordType RecordType;
 
@@ -574,9 +574,9 @@ namespace SyviRen.Usb
 			{
 				// [Start :][ByteCount(1B)][Address(2B)][RecordType(1B)][Data(ByteCount)][CheckSum(1B)]
 
-				strCheckSum  = strLine.Substring(7, 2);
+				strRecordType  = strLine.Substring(7, 2);
 				// Characters 7-8 hold the record type. Only types 00 and 04 have an effect here.
-				RecordType = (hexRecordType)byte.Parse(strCheckSum, System.Globalization.NumberStyles.HexNumber);
+				RecordType = (hexRecordType)byte.Parse(strRecordType, System.Globalization.NumberStyles.HexNumber);
 
 				strNoBytes = strLine.Substring(1, 2);
 				noBytes = Int16.Parse(strNoBytes, System.Globalization.NumberStyles.HexNumber);
