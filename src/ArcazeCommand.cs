@@ -513,13 +513,13 @@ namespace SyviRen.Usb {
 
             // The buffer covers the maximum of 10 modules * 48 ports / 8 = 60 bytes, which matches
             // the 60 sent by CmdTlc5926WriteLedsPhysical.
-            List<byte> tlc5926Data = new List<byte>(ExtModuleParamSets[(int)ExtModuleType.LedDriver2].maxNumModules * portsPerModule / 8);
+            List<byte> tlc5926Data = new List<byte>(moduleParamSet.maxNumModules * portsPerModule / 8);
             for (int i = 0; i < tlc5926Data.Capacity; i++) {
                 tlc5926Data.Add(0);
             }
 			
 
-            if (NumModules > ExtModuleParamSets[(int)ExtModuleType.LedDriver2].maxNumModules) {
+            if (NumModules > moduleParamSet.maxNumModules) {
                 return false;
             }
         
